@@ -113,9 +113,9 @@ namespace Intel.SBA.PCHealthCenter.Service
 			
             lock (_syncObject)
 			{
-				_tasks.Clear();
-
 				HandleUpgrade();
+
+				_tasks.Clear();
 
 				foreach (var taskData in _data.TasksData)
 				{
