@@ -133,7 +133,7 @@ namespace Intel.SBA.PCHealthCenter.Common
 
 		private DateTime MonthlyRun(DateTime month)
 		{
-			return new DateTime(month.Year, month.Month, Math.Min(TaskData.DayOfMonth, DateTime.DaysInMonth(month.Year, month.Month))).Add(TimeOfDay);
+			return new DateTime(month.Year, month.Month, Math.Max(1, Math.Min(TaskData.DayOfMonth, DateTime.DaysInMonth(month.Year, month.Month)))).Add(TimeOfDay);
 		}
 
 		#endregion
