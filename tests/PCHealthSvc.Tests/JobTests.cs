@@ -87,7 +87,7 @@ namespace PCHealthSvc.Tests
 		[Fact]
 		public void WokenByTheAlarmClockThePcStaysAwakeWhileTasksRunThenSleeps()
 		{
-			var due = DateTime.Now.AddSeconds(63);
+			var due = DateTime.Now.AddSeconds(70);
 			due = due.AddSeconds(-due.Second);
 			Host.Execute("start");
 			Host.Execute(string.Format("schedule Backup Custom Daily {0:HH:mm} - /bin/sleep {1}", due, (int)(due - DateTime.Now).TotalSeconds + 1));
