@@ -17,6 +17,7 @@ namespace Intel.SBA.ServiceManager
 	using Intel.SBA.Common.Contracts;
 	using Intel.SBA.ConfigurationData;
 	using Intel.SBA.IsvSdk.Common;
+	using Intel.SBA.PCHealthCenter.Common;
 	using Intel.SBA.PCHealthCenter.Service;
 	using Intel.SBA.ServiceManager.Common.Contracts;
 	using Intel.SBA.Utils;
@@ -240,7 +241,7 @@ namespace Intel.SBA.ServiceManager
 		{
 			var exporter = Get<IExporterImporter>();
 			var data = StringSerializer.DeserializeObject<List<BaseTaskData>>(File.ReadAllText(file));
-			var signatures = Path.Combine(GlobalApplicationInfo.DataFolder, "PCHealthSignatures.xml");
+			var signatures = HealthCenterTaskBase.SignaturesFile;
 			_output.WriteLine("profile: " + exporter.CheckData(data));
 			var error = exporter.CanImportData(data);
 			if (error.Length == 0)

@@ -363,7 +363,8 @@ namespace Intel.SBA.PCHealthCenter.Common
 
 		#region Signature
 
-		private static string SignaturesFile
+		///<summary>The tasks' signatures; the host hands its text to ImportData</summary>
+		public static string SignaturesFile
 		{
 			get { return Path.Combine(GlobalApplicationInfo.DataFolder, "PCHealthSignatures.xml"); }
 		}
