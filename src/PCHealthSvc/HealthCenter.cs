@@ -496,7 +496,7 @@ namespace Intel.SBA.PCHealthCenter.Service
 
 			var tasksWakeSettings = GetTasksWakeSettings();
 
-			var fwAlarmClockSettings = SafeGetAlarmClockSettings;
+			var fwAlarmClockSettings = SafeGetAlarmClockSettings ?? new List<IntelSba.AlarmClockSettings>();
 			if (!tasksWakeSettings.ToList().All(alarmSettings => fwAlarmClockSettings.Contains(alarmSettings, new AlarmClockSettingsComparer())))
 			{
 				lock (SeverityLock)
@@ -520,7 +520,7 @@ namespace Intel.SBA.PCHealthCenter.Service
 				_logger.Verbose("]");
 
 				_logger.Verbose("Alarm Clock Settings = [");
-				foreach (var fwAlarmClockSetting in SafeGetAlarmClockSettings)
+				foreach (var fwAlarmClockSetting in fwAlarmClockSettings)
 				{
 					if (fwAlarmClockSetting == null)
 					{
@@ -1564,7 +1564,7 @@ namespace Intel.SBA.PCHealthCenter.Service
                             if (tasksSerializedSignatures.Exists(t => t.Guid.Equals(task.Guid) || t.Name.Equals(task.Name, StringComparison.CurrentCultureIgnoreCase)))
                             {
                                 var item = task;
-                                var matchedTaskSignature = tasksSerializedSignatures.FirstOrDefault(t => t.Name.Equals(task.Name, StringComparison.CurrentCultureIgnoreCase));
+                                var matchedTaskSignature = tasksSerializedSignatures.FirstOrDefault(t => t.Name.Equals(task.Name, StringComparison.CurrentCultureIgnoreCase)) ?? tasksSerializedSignatures.First(t => t.Guid.Equals(task.Guid));
                                 item.Guid = matchedTaskSignature.Guid.ToString();
                                 item.ExecutionCommand = matchedTaskSignature.ExecutionCommandPath;
                                 newTaskList.Add(item);

@@ -185,6 +185,12 @@ namespace PCHealthSvc.Tests
 			Assert.Contains("imported", Text);
 			Assert.Equal(DayOfWeek.Sunday, HealthCenter.EnumerateTasks().Single().TaskData.DayOfWeek);
 			Assert.True(Task("Cleanup").IsConfigurationConsistent);
+
+			exported[0].Name = "Weekly cleanup";
+			File.WriteAllText(file, StringSerializer.SerializeObject(exported));
+			Host.Execute("unconfigure");
+			Host.Execute("import " + file);
+			Assert.True(Task("Weekly cleanup").IsConfigurationConsistent);
 		}
 
 		[Fact]

@@ -87,12 +87,16 @@ namespace PCHealthSvc.Tests
 		public void WhenTheFirmwareRefusesTheAlarmClockTheSettingsAreNotUpdated()
 		{
 			Host.Execute("start");
+			Schedule("Cleanup");
 			Host.ServiceCredentials.Credentials.FwCredentials.Ready = false;
 
-			Schedule("Cleanup");
+			Schedule("Cleanup", "Weekly", "Sunday");
 
 			Assert.Equal(SeverityLevel.Critical, Message(MessagesId.DataUpdateFails, "Cleanup").Severity);
 			Assert.Contains("error: " + LocalizedMessages.GetMessage(MessagesId.CannotCreateOrUpdatePCHealthAlarmClock), Text);
+			Host.Execute("stop");
+			Host.Execute("start");
+			Assert.Contains("started; configuration Unconfigured", Text);
 		}
 	}
 }

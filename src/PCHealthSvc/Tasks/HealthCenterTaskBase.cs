@@ -193,6 +193,7 @@ namespace Intel.SBA.PCHealthCenter.Common
 			get { return (!TaskData.TaskFailedErrorMessageWasSent && !IgnoreFailure) || TaskFailedAgain; }
 		}
 
+		///<summary>The flags HealthCenter reacts to; Running: the last run ended without success</summary>
 		public TaskStatus State
 		{
 			get
