@@ -133,7 +133,7 @@ namespace Intel.SBA.IsvSdk.Common
 	public interface IIsvApplication
 	{
 		void RegisterIsvApplication(Guid guid);
-		void UnregisterIsvApplication(string appGuidPass);
+		void UnregisterIsvApplication(string appGuid);
 		void UpdateIsvRegistration(string appGuid);
 	}
 }

@@ -282,7 +282,7 @@ namespace Intel.SBA.PCHealthCenter.Service
 
 		private void ScheduelTask(TaskData taskData, bool showBalloonMessages)
 		{
-			var severity = showBalloonMessages ? AlertDestination.UI : AlertDestination.None;
+			var alertDestination = showBalloonMessages ? AlertDestination.UI : AlertDestination.None;
 
 			_logger.Info("Scheduling: " + taskData.Name + ", " + taskData.TaskType + ", " + taskData.TaskFrequency + ", " + taskData.TimeOfDay + ", " + taskData.DayOfWeek);
 
@@ -360,7 +360,7 @@ namespace Intel.SBA.PCHealthCenter.Service
 					throw;
 				}
 
-				_messages.AddMessageWithSubEvent(severity, HealthCenterImpl.ApplicationId, GlobalApplicationInfo.PcHealthAppName, MessagesId.DataUpdateFails, MessagesId.FatalError, 
+				_messages.AddMessageWithSubEvent(alertDestination, HealthCenterImpl.ApplicationId, GlobalApplicationInfo.PcHealthAppName, MessagesId.DataUpdateFails, MessagesId.FatalError, 
                                    SeverityLevel.Critical, _severityStateBookkeeper.State, taskData.Name, taskData.Name, GlobalApplicationInfo.PcHealthAppName);
 				throw;
 			}
@@ -373,7 +373,7 @@ namespace Intel.SBA.PCHealthCenter.Service
 					return;
 				}
 				
-				_messages.AddMessageWithSubEvent(severity, HealthCenterImpl.ApplicationId, GlobalApplicationInfo.PcHealthAppName, MessagesId.DataUpdateFails, MessagesId.FatalError, 
+				_messages.AddMessageWithSubEvent(alertDestination, HealthCenterImpl.ApplicationId, GlobalApplicationInfo.PcHealthAppName, MessagesId.DataUpdateFails, MessagesId.FatalError, 
                                     SeverityLevel.Critical, _severityStateBookkeeper.State, taskData.Name, taskData.Name, GlobalApplicationInfo.PcHealthAppName);
 				throw;
 			}
@@ -399,11 +399,11 @@ namespace Intel.SBA.PCHealthCenter.Service
 			_messages.ClearAllMessagesOfType(GlobalApplicationInfo.PcHealthGuid, MessagesId.TaskMisconfigurationMessage, taskData.Name);
 			_messages.ClearAllMessagesOfType(GlobalApplicationInfo.PcHealthGuid, MessagesId.IssueInRepairingHealtCenter, taskData.Name);
 
-            _messages.AddMessageWithSubEvent(severity, HealthCenterImpl.ApplicationId, GlobalApplicationInfo.PcHealthAppName, MessagesId.DataUpdateSucceeds, MessagesId.DataUpdateSucceedsDescription, SeverityLevel.Normal, _severityStateBookkeeper.State, taskData.Name, taskData.Name);
+            _messages.AddMessageWithSubEvent(alertDestination, HealthCenterImpl.ApplicationId, GlobalApplicationInfo.PcHealthAppName, MessagesId.DataUpdateSucceeds, MessagesId.DataUpdateSucceedsDescription, SeverityLevel.Normal, _severityStateBookkeeper.State, taskData.Name, taskData.Name);
 			
             if (taskData.TaskType == TaskType.WindowsBackup && taskData.IsPcHealthTask)
 			{
-                _messages.AddMessage(severity, HealthCenterImpl.ApplicationId, GlobalApplicationInfo.PcHealthAppName, MessagesId.WindowsTaskScheduler, SeverityLevel.Normal, _severityStateBookkeeper.State, taskData.Name);
+                _messages.AddMessage(alertDestination, HealthCenterImpl.ApplicationId, GlobalApplicationInfo.PcHealthAppName, MessagesId.WindowsTaskScheduler, SeverityLevel.Normal, _severityStateBookkeeper.State, taskData.Name);
 			}
 		}
 
@@ -556,7 +556,7 @@ namespace Intel.SBA.PCHealthCenter.Service
 				//Force alarm clock win api to refresh
 				TimeZoneInfo.ClearCachedData();
 
-				var healthAlarm = _serviceCredentials.Credentials.FwCredentials;
+				var fwCredentials = _serviceCredentials.Credentials.FwCredentials;
 				_refreshAlarmClockSettings = true;
 
 				var alarmClocksToDisable = AlarmClockSettings.Select(settings => settings.Name).Except(GetTasksWakeSettings().Select(settings => settings.Name)).ToList();
@@ -569,7 +569,7 @@ namespace Intel.SBA.PCHealthCenter.Service
 				foreach (var alarmSetting in GetTasksWakeSettings())
 				{
 					_logger.Log(LoggingLevel.Verbose, "CreateOrUpdateAlarmClockSettings {0}: {1} {2}", alarmSetting.Name, alarmSetting.NextAlarmTime, alarmSetting.AlarmInterval);
-					var status = SbaFwManager.CreateOrUpdateAlarmClockSettings(healthAlarm, alarmSetting);
+					var status = SbaFwManager.CreateOrUpdateAlarmClockSettings(fwCredentials, alarmSetting);
 					if (status != IntelSba.Status.Success)
 					{
 						throw new SBAException(MessagesId.CannotCreateOrUpdatePCHealthAlarmClock, status);
@@ -1213,9 +1213,9 @@ namespace Intel.SBA.PCHealthCenter.Service
 				return;
 			}
 			
-            var healthAlarm = this._serviceCredentials.Credentials.FwCredentials;
+            var fwCredentials = this._serviceCredentials.Credentials.FwCredentials;
 			List<IntelSba.AlarmClockSettings> alarmList;
-			var status = SbaFwManager.GetAllAlarmClockSettings(healthAlarm, out alarmList);
+			var status = SbaFwManager.GetAllAlarmClockSettings(fwCredentials, out alarmList);
 			if (status != IntelSba.Status.Success)
 			{
 				_logger.Log(LoggingLevel.Warning, "Failed to disable alarm clocks: Failed to get all alarm clocks: {0}", status);
@@ -1228,7 +1228,7 @@ namespace Intel.SBA.PCHealthCenter.Service
 
 			foreach (var name in toDisable)
 			{
-				status = SbaFwManager.DisableAlarmClockSettings(healthAlarm, name);
+				status = SbaFwManager.DisableAlarmClockSettings(fwCredentials, name);
 				if (status != IntelSba.Status.Success)
 				{
 					_logger.Log(LoggingLevel.Warning, "Failed to disable alarm clock setting {0}: {1}", name, status);
@@ -1389,11 +1389,11 @@ namespace Intel.SBA.PCHealthCenter.Service
 		}
 		#endregion
         
-        public void UnregisterIsvApplication(string appGuidPass)
+        public void UnregisterIsvApplication(string appGuid)
         {
             try
             {
-                var tasksToDisable = _tasks.Where(tmpTask => tmpTask.TaskData.Guid == appGuidPass).Select(t => t.TaskData).ToList();
+                var tasksToDisable = _tasks.Where(isvTask => isvTask.TaskData.Guid == appGuid).Select(t => t.TaskData).ToList();
                 foreach (var task in tasksToDisable)
                 {
                     task.TaskFrequency = TaskFrequency.Disabled;
@@ -1573,10 +1573,10 @@ namespace Intel.SBA.PCHealthCenter.Service
                     }
                 }
 
-                IntPtr pVar;
-                WindowsRedirectionHelper.Wow64DisableWow64FsRedirection(out pVar);
+                IntPtr oldValue;
+                WindowsRedirectionHelper.Wow64DisableWow64FsRedirection(out oldValue);
                 var pcHealthTasks = newTaskList.Where(tsk => tsk.IsPcHealthTask && ((tsk.TaskType != TaskType.Custom) || File.Exists(Environment.ExpandEnvironmentVariables(tsk.ExecutionCommand)))).ToList();
-                WindowsRedirectionHelper.Wow64RevertWow64FsRedirection(pVar);
+                WindowsRedirectionHelper.Wow64RevertWow64FsRedirection(oldValue);
 
                 foreach (var task in pcHealthTasks)
                 {
