@@ -296,7 +296,6 @@ namespace Intel.SBA.PCHealthCenter.Service
 			try
 			{
 				Task task;
-				bool exists;
 				lock (_syncObject)
 				{
 					task = TasksFactory.GetTask(taskData, _logger);
@@ -1563,11 +1562,10 @@ namespace Intel.SBA.PCHealthCenter.Service
                         {
                             if (tasksSerializedSignatures.Exists(t => t.Guid.Equals(task.Guid) || t.Name.Equals(task.Name, StringComparison.CurrentCultureIgnoreCase)))
                             {
-                                var item = task;
                                 var matchedTaskSignature = tasksSerializedSignatures.FirstOrDefault(t => t.Name.Equals(task.Name, StringComparison.CurrentCultureIgnoreCase)) ?? tasksSerializedSignatures.First(t => t.Guid.Equals(task.Guid));
-                                item.Guid = matchedTaskSignature.Guid.ToString();
-                                item.ExecutionCommand = matchedTaskSignature.ExecutionCommandPath;
-                                newTaskList.Add(item);
+                                task.Guid = matchedTaskSignature.Guid.ToString();
+                                task.ExecutionCommand = matchedTaskSignature.ExecutionCommandPath;
+                                newTaskList.Add(task);
                             }
                         }
                     }
